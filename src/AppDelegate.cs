@@ -238,6 +238,7 @@ namespace JalvaNia
                         break;
                 }
                 showSettingsForm = true;
+                clicked = notConfiguredMessageClicked;
             }
             else if (e.Value is Cortado.CloudPrinting.DefaultPrinterNotFoundException)
             {

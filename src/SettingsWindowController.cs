@@ -1,5 +1,5 @@
 using System;
-using Cyrarix.CloudPrinting;
+using Cortado.CloudPrinting;
 using DalroTo.Common;
 using MonoMac.AppKit;
 using MonoMac.Foundation;

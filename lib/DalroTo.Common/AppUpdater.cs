@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 
 namespace DalroTo.Common
 {
@@ -117,7 +118,13 @@ namespace DalroTo.Common
 			try {
 				Process.Start(setupFile);
 			} catch (Exception ex) {
-				OnError(ex);
+				// Raised through the caller's context like every other event, after the caller's
+				// own work is done.
+				SynchronizationContext context = SynchronizationContext.Current;
+				if (context != null)
+					context.Post(state => OnError(ex), null);
+				else
+					OnError(ex);
 				return;
 			}
 			Environment.Exit(0);
