@@ -170,7 +170,10 @@ namespace Cortado.CloudPrinting
 
 		#region Reporting
 
-		protected abstract void OnStatusChanged();
+		/// <summary>
+		/// Sets Logic.AppStatus and reports the change.
+		/// </summary>
+		protected abstract void OnStatusChanged(AppStatus status);
 
 		protected abstract void OnException(Exception exception);
 
@@ -186,8 +189,7 @@ namespace Cortado.CloudPrinting
 		{
 			logger.Trace("SetStatus...");
 			logger.Info("App status: {0}", status);
-			Logic.AppStatus = status;
-			OnStatusChanged();
+			OnStatusChanged(status);
 		}
 
 		/// <summary>

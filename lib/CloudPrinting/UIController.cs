@@ -83,10 +83,10 @@ namespace Cortado.CloudPrinting
 
 		#region Reporting
 
-		protected override void OnStatusChanged()
+		protected override void OnStatusChanged(AppStatus status)
 		{
 			logger.Trace("OnStatusChanged...");
-			RaiseProgressChanged(new AppStatusChangedEventArgs());
+			RaiseProgressChanged(new AppStatusChangedEventArgs(), status);
 		}
 
 		protected override void OnException(Exception exception)
@@ -112,10 +112,14 @@ namespace Cortado.CloudPrinting
 			RaiseProgressChanged(new FileWasSentToPrinterEventArgs(document, printer));
 		}
 
-		void RaiseProgressChanged(EventArgs args)
+		void RaiseProgressChanged(EventArgs args, AppStatus? status = null)
 		{
 			logger.Trace("RaiseProgressChanged...");
 			Raise(() => {
+				// Set on the context's thread with the event: the handlers read Logic.AppStatus and
+				// so see this change, not a later one that the worker made in the meantime.
+				if (status.HasValue)
+					Logic.AppStatus = status.Value;
 				EventHandler handler = ProgressChanged;
 				if (handler != null)
 					handler(this, args);
