@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using MonoMac.Foundation;
 
@@ -34,8 +35,16 @@ namespace MonoMac.AppKit
 			mainThread = Thread.CurrentThread;
 			Console.SetOut(TextWriter.Synchronized(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }));
 			SynchronizationContext.SetSynchronizationContext(new MainLoopContext());
-			AppDomain.CurrentDomain.ProcessExit += (s, e) => Refresh();
+			AppDomain.CurrentDomain.ProcessExit += (s, e) => {
+				Refresh();
+				// Mono's Environment.Exit can hang after this event while it suspends a thread that
+				// waits on an HTTP request; the process ends here, as the host's exit does.
+				_exit(Environment.ExitCode);
+			};
 		}
+
+		[DllImport("libc")]
+		static extern void _exit(int status);
 
 		// Loads the NSMainNibFile of Info.plist, calls FinishedLaunching and runs the main loop for good.
 		public static void Main(string[] args)
