@@ -87,12 +87,13 @@ class Program
         return colon > 0 && File.ReadAllLines(accounts).Any(l => l.TrimEnd('\r') == pair) ? pair.Substring(0, colon) : null;
     }
 
+    // 404 when the file is gone or cannot be read (a job listed whose content has vanished).
     static void SendFile(HttpListenerResponse response, string file)
     {
-        if (File.Exists(file))
-            Send(response, 200, File.ReadAllBytes(file));
-        else
-            Send(response, 404, "Not found");
+        byte[] body;
+        try { body = File.ReadAllBytes(file); }
+        catch (IOException) { Send(response, 404, "Not found"); return; }
+        Send(response, 200, body);
     }
 
     static void Send(HttpListenerResponse response, int status, string text)

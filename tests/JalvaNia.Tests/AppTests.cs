@@ -226,6 +226,10 @@ namespace JalvaNia.Tests
 				app.Send("menu Refresh now");
 				app.WaitFor("^  TextLabel: Failed to print 'job\\.txt': lp: printer jammed$");
 
+				Syscall("ln", "-s vanished " + app.Data("folders/ghost/gone.txt"));
+				app.Send("menu Refresh now");
+				app.WaitFor("^  TextLabel: The file 'gone\\.txt' was not found in folder 'ghost'\\.$");
+
 				File.WriteAllText(app.Server.DataDir + "/accounts.txt", "demo:other\n");
 				app.Send("menu Refresh now");
 				app.WaitFor("^  TextLabel: Invalid user name or password\\.$", "^window: Settings$");
