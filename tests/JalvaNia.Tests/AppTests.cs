@@ -208,7 +208,7 @@ namespace JalvaNia.Tests
 			using (var app = new App()) {
 				File.WriteAllText(app.Data("printers.txt"), "Ghost\tghost\n");
 				File.WriteAllText(app.Dir("bin/lp"), "#!/bin/sh\necho 'lp: printer jammed' >&2\nexit 1\n");
-				Syscall("chmod", "+x " + app.Dir("bin/lp"));
+				InstallTests.Run("chmod", "+x", app.Dir("bin/lp"));
 				app.Start("/Patch", app.Setup("UserName=demo", "Password=demo123"));
 				app.WaitFor("^  TextLabel: The folder 'ghost' was not found\\.$");
 
@@ -226,7 +226,7 @@ namespace JalvaNia.Tests
 				app.Send("menu Refresh now");
 				app.WaitFor("^  TextLabel: Failed to print 'job\\.txt': lp: printer jammed$");
 
-				Syscall("ln", "-s vanished " + app.Data("folders/ghost/gone.txt"));
+				InstallTests.Run("ln", "-s", "vanished", app.Data("folders/ghost/gone.txt"));
 				app.Send("menu Refresh now");
 				app.WaitFor("^  TextLabel: The file 'gone\\.txt' was not found in folder 'ghost'\\.$");
 
@@ -262,12 +262,6 @@ namespace JalvaNia.Tests
 				screen = app.WaitFor(Status + "warning" + Tip + "Active \\(an error occurred\\)$");
 				Assert.DoesNotContain(screen, l => l.StartsWith("window: "));
 			}
-		}
-
-		static void Syscall(string file, string args)
-		{
-			using (var process = System.Diagnostics.Process.Start(file, args))
-				process.WaitForExit();
 		}
 	}
 

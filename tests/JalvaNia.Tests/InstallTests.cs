@@ -48,7 +48,8 @@ namespace JalvaNia.Tests
 			}
 		}
 
-		static int Run(string file, params string[] args)
+		/// <summary>Runs a command to its end; returns its exit code.</summary>
+		internal static int Run(string file, params string[] args)
 		{
 			var start = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false };
 			using (var process = Process.Start(start)) {
