@@ -148,6 +148,13 @@ namespace JalvaNia.Tests
 				app.WaitFor("^  TextLabel: The server name is not configured\\.$", "^window: Settings$");
 				app.Send("reopen");
 				app.WaitFor("^window: Settings$");
+
+				var second = app.Launch();
+				var output = second.StandardOutput.ReadToEndAsync();
+				Assert.True(second.WaitForExit(10000), "The second start did not end.");
+				Assert.Equal(0, second.ExitCode);
+				Assert.DoesNotContain("status:", output.Result);
+				app.WaitFor("^window: Settings$");
 			}
 		}
 

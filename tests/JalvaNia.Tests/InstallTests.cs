@@ -36,10 +36,12 @@ namespace JalvaNia.Tests
 				Assert.Equal(0, Run("test", "-x", Path.Combine(installed, "Contents/MacOS/JalvaNia")));
 			}
 			finally {
-				// The installed copy runs on (started with /Install); end it before removing its files.
+				// The installed copy runs on (started with /Install); end it before removing its files,
+				// and wait until no process named JalvaNia is listed, not even its unreaped remains,
+				// or the next start would take itself for a second one.
 				foreach (var path in new[] { copy, installed })
 					Run("pkill", "-f", path);
-				for (int i = 0; i < 100 && Run("pgrep", "-f", installed) == 0; i++)
+				for (int i = 0; i < 100 && Run("pgrep", "-x", "JalvaNia") == 0; i++)
 					Thread.Sleep(100);
 				Directory.Delete(madeVolume ? Volume : copy, true);
 				if (madeVolumes)
