@@ -150,10 +150,9 @@ namespace JalvaNia.Tests
 				app.WaitFor("^window: Settings$");
 
 				var second = app.Launch();
-				var output = second.StandardOutput.ReadToEndAsync();
 				Assert.True(second.WaitForExit(10000), "The second start did not end.");
 				Assert.Equal(0, second.ExitCode);
-				Assert.DoesNotContain("status:", output.Result);
+				Assert.DoesNotContain("status:", second.StandardOutput.ReadToEnd());
 				app.WaitFor("^window: Settings$");
 			}
 		}
