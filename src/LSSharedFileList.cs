@@ -142,11 +142,12 @@ namespace JalvaNia
         CFRelease(IntPtr cf);
 
         /// <summary>
-        /// count is in UTF-16 code units, which is why the string is marshalled as Unicode.
+        /// count is in UTF-16 code units, which is why the string is marshalled as Unicode. long is
+        /// used so the value is 64 bits wide.
         /// </summary>
         [DllImport(DllName, EntryPoint = ExportFunctionName_CFStringCreateWithCharacters, CharSet = CharSet.Unicode)]
         public extern static IntPtr
-        CFStringCreateWithCharacters(IntPtr allocator, string str, int count);
+        CFStringCreateWithCharacters(IntPtr allocator, string str, long count);
 
         /// <summary>
         /// long is used so the value is 64 bits wide.

@@ -72,8 +72,12 @@ namespace JalvaNia
         {
             logger.Trace (message: "Initialize...");
 
-            // Window must already be loaded here; every constructor reaches this line through
-            // Initialize.
+            // Only the constructor with the interface file's name has a window here; the handle and
+            // coder constructors have none to title.
+            if (this.Window == null)
+            {
+                return;
+            }
             this.Window.Title = AppDelegate.ProductName;
         }
         #endregion

@@ -97,8 +97,10 @@ namespace JalvaNia
 				notification.DeliveryDate = DateTime.Now;
 				notification.SoundName = NSUserNotification.NSUserNotificationDefaultSoundName;
 				if (Clicked != null) {
-					// The handler is added only when a click action exists.
-					// didActivateNotification removes it again after the first activation.
+					// The handler is added only when a click action exists, and only once for the
+					// shared instance. didActivateNotification removes it again after the first
+					// activation.
+					NSUserNotificationCenter.DefaultUserNotificationCenter.DidActivateNotification -= didActivateNotification;
 					NSUserNotificationCenter.DefaultUserNotificationCenter.DidActivateNotification += didActivateNotification;
 				}
 				// Returning true from shouldPresentNotification makes the notice appear even while
@@ -342,9 +344,9 @@ namespace JalvaNia
 			{
 				logger.Trace("createTimer...");
 
-				// Fires every 250 ms on a thread-pool thread. The window work it triggers
-				// therefore goes through InvokeOnMainThread.
-				timer = new Timer(timerCallback, null, 0, 250);
+				// Fires every 250 ms on a thread-pool thread; each tick runs on the main thread, so
+				// the window state it reads and the counters Reset clears are not raced.
+				timer = new Timer(state => InvokeOnMainThread(() => timerCallback(state)), null, 0, 250);
 			}
 
 			private bool isMessageClosed = false;

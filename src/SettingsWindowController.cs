@@ -58,6 +58,10 @@ namespace JalvaNia
 
 			settingsWindowDelegate = new SettingsWindowDelegate();
 			
+			// The handle and coder constructors load no window, so there is nothing to fill.
+			if (Window == null) {
+				return;
+			}
 			Window.Title = AppDelegate.GetLocalizedString("SettingsWindowTitle");
 
 			logoImageView.Image = NSImage.ImageNamed("DalroToLogo");

@@ -158,6 +158,11 @@ namespace JalvaNia
             logger.Trace("Initialize...");
 
             updateWindowDelegate = new UpdateWindowDelegate();
+            // The handle and coder constructors load no window, so there is nothing to fill or check.
+            if (Window == null)
+            {
+                return;
+            }
             Window.Title = AppDelegate.GetLocalizedString("UpdateWindowTitle");
             downloadAndInstallButton.Enabled = false;
             downloadAndInstallButton.Target = this;

@@ -282,5 +282,14 @@ namespace JalvaNia.Tests
 			Assert.IsType<MainWindow>(controller.Window);
 			Assert.Equal(AppDelegate.ProductName, controller.Window.Title);
 		}
+
+		// The handle and coder constructors load no window; creating the controllers must not fail.
+		[Fact]
+		public void WindowControllers_BuiltWithoutTheirNib_AreCreatedWithoutAWindow()
+		{
+			Assert.Null(new MainWindowController(IntPtr.Zero).Window);
+			Assert.Null(new SettingsWindowController(new MonoMac.Foundation.NSCoder()).Window);
+			Assert.Null(new UpdateWindowController(IntPtr.Zero).Window);
+		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stands in for MonoMac.Foundation.NSObject (the Objective-C object base) and the binding attributes of MonoMac.dll.
+// Stands in for MonoMac.Foundation.NSObject (the Objective-C object base), NSAction and the binding attributes of MonoMac.dll.
 using System;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -7,6 +7,8 @@ using MonoMac.ObjCRuntime;
 
 namespace MonoMac.Foundation
 {
+	public delegate void NSAction();
+
 	public class NSObject : IDisposable
 	{
 		public IntPtr Handle;
@@ -19,6 +21,11 @@ namespace MonoMac.Foundation
 		public void InvokeOnMainThread(Selector sel, NSObject obj)
 		{
 			NSApplication.Send(() => Perform(this, sel, obj));
+		}
+
+		public void InvokeOnMainThread(NSAction action)
+		{
+			NSApplication.Send(() => action());
 		}
 
 		// Calls the method a selector names on target ([Export]/[Action], private ones too); false when none.
