@@ -42,7 +42,7 @@ namespace JalvaNia
                 // The observer name must match the name checked in receivedNotification; a second
                 // launch posts this name so the running instance shows settings instead of
                 // starting twice.
-                notificationCenter.AddObserver(this, new Selector("receivedNotification:"), new NSString("3edaabaf-3ce3-4339-8471-b010d6dcba9c"), null);
+                notificationCenter.AddObserver(this, new Selector("receivedNotification:"), new NSString(MainClass.AlreadyRunningMessageName), null);
             }
         }
 
@@ -127,7 +127,7 @@ namespace JalvaNia
             }
 
             // Compared ignoring case, so the poster's casing of the name does not matter.
-            if (String.Equals(notification.Name, "3edaabaf-3ce3-4339-8471-b010d6dcba9c", StringComparison.OrdinalIgnoreCase))
+            if (String.Equals(notification.Name, MainClass.AlreadyRunningMessageName, StringComparison.OrdinalIgnoreCase))
             {
                 logger.Info("Received already running message. Show settings form.");
                 ShowSettingsForm();

@@ -70,7 +70,7 @@ namespace JalvaNia
         #region void Initialize()
         void Initialize()
         {
-            logger.Trace (message: "Initialize...");
+            logger.Trace ("Initialize...");
 
             // Only the constructor with the interface file's name has a window here; the handle and
             // coder constructors have none to title.

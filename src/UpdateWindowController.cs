@@ -118,7 +118,7 @@ namespace JalvaNia
 
         private void appUpdater_DownloadingUpdateCompleted(object sender, EventArgs e)
         {
-            logger.Trace("appUpdater_DownloadingUpdate...");
+            logger.Trace("appUpdater_DownloadingUpdateCompleted...");
             SetStatusText(String.Format(AppDelegate.GetLocalizedString("StartingSetupAndExit"), appUpdater.Version), false);
             SetProgressBarBlockStyle();
             progressIndicator.DoubleValue = 100;
